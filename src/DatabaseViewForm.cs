@@ -19,7 +19,7 @@ namespace DymindHematology
             AllowUserToAddRows = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             MultiSelect = false,
-            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells
+            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
         };
         private readonly TextBox _txtFilter = new TextBox { Width = 200 };
         private readonly TextBox _txtRawHl7 = DetailBox();
