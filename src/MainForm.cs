@@ -98,6 +98,9 @@ namespace DymindHematology
                 }
             }
 
+            // The server, monitor and poller threads marshal through Invoke and BeginInvoke, which
+            // need a window handle; a form that starts hidden in the tray is never shown to get one.
+            CreateHandle();
             InitializeComponents();
             InitializeNotifyIcon();
             // The form's own icon is created separately from the tray icon, so disposing the tray
@@ -474,8 +477,10 @@ namespace DymindHematology
         private void ExitMenuItem_Click(object? sender, EventArgs e)
         {
             // Setting this flag first lets OnFormClosing run the full shutdown instead of
-            // cancelling and hiding.
+            // cancelling and hiding. Close is called itself because Application.Exit under Mono
+            // closes only forms that were shown, and a tray-only form never was.
             _isClosing = true;
+            Close();
             Application.Exit();
         }
 
