@@ -477,9 +477,10 @@ namespace DymindHematology
         private void ExitMenuItem_Click(object? sender, EventArgs e)
         {
             // Setting this flag first lets OnFormClosing run the full shutdown instead of
-            // cancelling and hiding. Close is called itself because Application.Exit under Mono
-            // closes only forms that were shown, and a tray-only form never was.
+            // cancelling and hiding.
             _isClosing = true;
+            // Application.Exit under Mono closes only forms that were shown, and a tray-only form
+            // never was, so the form is closed itself.
             Close();
             Application.Exit();
         }
