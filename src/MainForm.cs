@@ -102,6 +102,9 @@ namespace DymindHematology
             // need a window handle; a form that starts hidden in the tray is never shown to get one.
             CreateHandle();
             InitializeComponents();
+            // A configuration that failed to load has already been reported and Exit requested.
+            if (_adapterConfig == null)
+                return;
             InitializeNotifyIcon();
             // The form's own icon is created separately from the tray icon, so disposing the tray
             // icon on status changes never touches it.

@@ -1,3 +1,8 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using DymindHematology.Configuration;
 using Newtonsoft.Json;
 using Xunit;
@@ -19,6 +24,35 @@ namespace DymindHematology.Tests
 
             Assert.True(DymindConfigurationManager.ConfigFileExists());
             Assert.Equal(JsonConvert.SerializeObject(config), JsonConvert.SerializeObject(DymindConfigurationManager.LoadConfiguration()));
+        }
+
+        [Fact]
+        public void BrokenConfigurationIsReportedAndTheFormClosesWithoutCrash()
+        {
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dymind_config.json"), "{broken");
+            Exception? error = null;
+            bool reported = false;
+            var ui = new Thread(() =>
+            {
+                // The error box is modal; a timer on the same thread answers it as a user would.
+                using (var timer = new System.Windows.Forms.Timer { Interval = 300 })
+                {
+                    timer.Tick += (s, e) =>
+                    {
+                        var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Ошибка");
+                        reported |= box != null;
+                        box?.Close();
+                    };
+                    timer.Start();
+                    try { new MainForm().Dispose(); }
+                    catch (Exception ex) { error = ex; }
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(30000), "the error box was not answered");
+            Assert.True(reported);
+            Assert.Null(error);
         }
 
         [Fact]
