@@ -65,7 +65,7 @@ namespace DymindHematology.Tests
                 using (var analyzer = new TcpClient("127.0.0.1", listenPort))
                 {
                     var stream = analyzer.GetStream();
-                    var framed = Mllp.Frame(Encoding.UTF8.GetBytes(string.Join("\r", File.ReadAllLines("sample_oru_r01.hl7")) + "\r"));
+                    var framed = Mllp.Frame(ReceiveTests.Sample());
                     stream.Write(framed, 0, framed.Length);
                     stream.ReadTimeout = 10000;
                     Assert.Contains("MSA|AA|MSG000123", Encoding.UTF8.GetString(Mllp.ReadFrame(stream)!));

@@ -12,7 +12,7 @@ namespace DymindHematology.Tests
 {
     public class ReceiveTests
     {
-        private static byte[] Sample() =>
+        internal static byte[] Sample() =>
             Encoding.UTF8.GetBytes(string.Join("\r", File.ReadAllLines("sample_oru_r01.hl7")) + "\r");
 
         [Fact]
