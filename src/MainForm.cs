@@ -718,10 +718,10 @@ namespace DymindHematology
             try
             {
                 // Display received raw data
-                string asciiData = Encoding.UTF8.GetString(data);
+                string receivedText = Encoding.UTF8.GetString(data);
                 // The bytes are shown as UTF-8 text exactly as received, before parsing, so the
                 // raw log shows the message even if parsing fails.
-                txtOutput!.AppendText(asciiData);
+                txtOutput!.AppendText(receivedText);
                 txtOutput.AppendText("\r\n");
                 txtOutput.SelectionStart = txtOutput.Text.Length;
                 txtOutput.ScrollToCaret();
