@@ -946,8 +946,7 @@ namespace DymindHematology
                     // The old port is captured before the configuration is replaced, since the
                     // restart decision below compares against it.
                     int oldPort = _adapterConfig?.TcpListenPort ?? 0;
-                    var newConfig = settingsForm.GetConfiguration();
-                    _adapterConfig = newConfig;
+                    _adapterConfig = settingsForm.GetConfiguration();
                     try
                     {
                         DymindConfigurationManager.SaveConfiguration(_adapterConfig);
